@@ -1,0 +1,17 @@
+using Windows.Foundation;
+
+namespace CommonHelpers
+{
+    public interface IScreenRecordingService : IMediaRecordingInterface
+    {
+        /// <summary>
+        /// Returns a result synchronously, unlike the other recorders' configuration methods.
+        /// </summary>
+        RecorderTaskActionResult ConfigureAsync(Qualanix.Common.Helpers.MonitorInfo i,
+            Windows.Foundation.Rect bounds,
+            string fileName,
+            uint height,
+            bool hwAccelaration,
+            long startTime);
+    }
+}

@@ -1,0 +1,11 @@
+namespace TorviTro
+{
+    /// <summary>
+    /// Chooses the console output style; anything but Human gives JSON.
+    /// </summary>
+    public enum LogFormat
+    {
+        Json,
+        Human,
+    }
+}

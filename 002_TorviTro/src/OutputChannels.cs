@@ -1,0 +1,11 @@
+namespace TorviTro
+{
+    /// <summary>
+    /// Audio channel layout for recording.
+    /// </summary>
+    public enum OutputChannels
+    {
+        Mono,
+        Stereo,
+    }
+}
