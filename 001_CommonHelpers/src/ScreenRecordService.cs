@@ -15,7 +15,6 @@ namespace CommonHelpers
     using CommonHelpers.LoggingService;
     using Windows.Graphics.Capture;
     using CommonHelpers.ServiceLocator;
-    using Qualanix.Common.Helpers.Models;
     using Sentry;
     using NAudio.Wave;
 

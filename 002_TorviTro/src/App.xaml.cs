@@ -4,7 +4,6 @@ using CommonHelpers.LoggingService;
 using CommonHelpers.ServiceLocator;
 using CommonHelpers.SystemInfoService;
 using CommonHelpers.UserPreferences;
-using TorviTro.Locale;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

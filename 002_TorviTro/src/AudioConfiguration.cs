@@ -28,7 +28,7 @@ namespace TorviTro
       {
         DeviceId = getProp("device_id"),
         OutputFile = getProp("output_file"),
-        AudioRecordType = getProp("recording_type") == "mono" ? AudioRecordMode.Mono : AudioRecordMode.Stereo,
+        AudioRecordType = getProp("recording_type") == "mono" ? AudioRecordMode.Mono : AudioRecordMode.Multichannel,
       };
     }
   }

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using TorviTro.vtt;
+using Qualanix.Common.Helpers;
 
 namespace TorviTro
 {

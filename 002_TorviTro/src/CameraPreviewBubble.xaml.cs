@@ -1,5 +1,4 @@
 using CommonHelpers;
-using CommonHelpers.RecorderUtility;
 using CommonHelpers.ServiceLocator;
 using CommonHelpers.UserPreferences;
 using TorviTro.UserPreferences;

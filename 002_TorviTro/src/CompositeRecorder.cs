@@ -10,7 +10,6 @@ using CommonHelpers.LoggingService;
 using CommonHelpers.Models;
 using CommonHelpers.ServiceLocator;
 using Qualanix.Common.Helpers;
-using TorviTro.vtt;
 using System.Media;
 
 namespace TorviTro
@@ -344,7 +343,7 @@ namespace TorviTro
                         minOffset = offsetProperties.microphone;
                     }
                 }
-                else if(recorder.GetRecorderType() == RecorderType.ScreenRecord)
+                else if(recorder.GetRecorderType() == RecorderType.Screen)
                 {
                     offsetProperties.screen = recorder.GetStreamOffset().TotalMilliseconds;
 
@@ -353,7 +352,7 @@ namespace TorviTro
                         minOffset = offsetProperties.screen;
                     }
                 }
-                else if (recorder.GetRecorderType() == RecorderType.LoopbackRecording)
+                else if (recorder.GetRecorderType() == RecorderType.SystemAudio)
                 {
                     offsetProperties.systemAudio = recorder.GetStreamOffset().TotalMilliseconds;
 

@@ -1,7 +1,6 @@
 using CommonHelpers.ServiceLocator;
 using CommonHelpers.UserPreferences;
 using Qualanix.Common.Helpers;
-using Screentogif.Domein;
 using System;
 using System.Windows;
 using CommonHelpers.LoggingService;

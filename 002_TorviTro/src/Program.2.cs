@@ -356,8 +356,8 @@ namespace TorviTro
                         Logger logger = GetLogger(opts);
                         try
                         {
-                            // AUTO removes the stored preference instead of writing a value.
-                            if (opts.Preference == CommonHelpers.GPUPreferencesHelper.GpuType.AUTO)
+                            // Remove deletes the stored preference instead of writing a value.
+                            if (opts.Preference == CommonHelpers.GPUPreferencesHelper.GpuPreference.Remove)
                             {
                                 CommonHelpers.GPUPreferencesHelper.GPUPreferencesHelperFunctions.DeleteGpuPreference();
                             }

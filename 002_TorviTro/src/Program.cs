@@ -6,8 +6,6 @@ namespace TorviTro
     using CommandLine;
     using CommonHelpers.ServiceLocator;
     using CommonHelpers.LoggingService;
-    using CommonHelpers.Observers;
-    using CommonHelpers.Services.Interfaces;
     using CommonHelpers;
     using CommonHelpers.GPUPreferencesHelper;
 
@@ -72,6 +70,6 @@ namespace TorviTro
     class RegistryOptions : BaseOptions
     {
         [CommandLine.Option('g', "gpu-preference", Required = true, HelpText = "GPU preference (Remove/Unspecified/MaxPerformance/PowerSave)")]
-        public GPUPreferencesHelper.GpuPreference Preference { get; set; }
+        public GpuPreference Preference { get; set; }
     }
 }

@@ -11,10 +11,10 @@ namespace CommonHelpers.LoggingService
         /// </summary>
         /// <param name="message"></param>
         /// <param name="level"></param>
-        /// <param name="category"></param>
+        /// <param name="breadcrumbTag"></param>
         /// <param name="type"></param>
-        /// <param name="data"></param>
-        void LogMessage(string message, BreadcrumbLevel level, string? category = null, string? type = null, IDictionary<string, string?> data = null);
+        /// <param name="extraProperties"></param>
+        void LogMessage(string message, BreadcrumbLevel level = BreadcrumbLevel.Info, string? breadcrumbTag = null, string? type = null, IDictionary<string, string?> extraProperties = null);
         /// <summary>
         /// This method is for logging exceptions.
         /// </summary>

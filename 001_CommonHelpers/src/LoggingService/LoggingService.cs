@@ -38,7 +38,7 @@ namespace CommonHelpers.LoggingService
             string userId = System.Environment.GetEnvironmentVariable("DESCRIPT_USER_ID");
             SentrySdk.ConfigureScope(scope =>
             {
-                scope.User = new User
+                scope.User = new SentryUser
                 {
                     Email = email,
                     Id = userId

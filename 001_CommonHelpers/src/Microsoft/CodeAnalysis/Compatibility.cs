@@ -24,6 +24,8 @@ namespace System.Runtime.CompilerServices
         AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
+
         /// <summary>
         /// One flag applies to the whole type. The array form gives one flag per nested type
         /// position.
@@ -37,6 +39,8 @@ namespace System.Runtime.CompilerServices
         AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
+
         /// <summary>
         /// Sets the default nullability flag for members inside the annotated scope.
         /// </summary>
