@@ -215,9 +215,12 @@ namespace TorviTro
                 }
 
                 recorderTaskList.Clear();
-                // PlaySync blocks until the sound ends, so the sound is not part of the recording,
-                // and startTime is taken after it.
-                PlayBeep();
+                // With --beep, PlaySync blocks until the sound ends, so the sound is not part of the
+                // recording, and startTime is taken after it.
+                if (options.Beep)
+                {
+                    PlayBeep();
+                }
                 this.startTime = DateTime.Now;
 
                 foreach (var recorder in activeRecorderObjectList)

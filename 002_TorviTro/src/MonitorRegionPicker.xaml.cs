@@ -190,6 +190,7 @@ namespace TorviTro
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            InitializeRegionFromMemory();
         }
 
         private void Window_MouseMove(object sender, MouseEventArgs e)

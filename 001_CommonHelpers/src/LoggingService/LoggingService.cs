@@ -34,8 +34,8 @@ namespace CommonHelpers.LoggingService
             SentrySdk.Init(ConfigureSentry);
             // User identity comes from environment variables; either may be null, which leaves
             // that user field empty in reports.
-            string email = System.Environment.GetEnvironmentVariable("DESCRIPT_USER_EMAIL");
-            string userId = System.Environment.GetEnvironmentVariable("DESCRIPT_USER_ID");
+            string email = System.Environment.GetEnvironmentVariable("GALROTEC_USER_EMAIL");
+            string userId = System.Environment.GetEnvironmentVariable("GALROTEC_USER_ID");
             SentrySdk.ConfigureScope(scope =>
             {
                 scope.User = new SentryUser
