@@ -29,13 +29,16 @@ namespace Qualanix.Common.Helpers
         private static extern int CreateDirect3D11SurfaceFromDXGISurface(IntPtr dxgiSurface, out IntPtr graphicsSurface);
 
         /// <summary>
-        /// A hardware device with BGRA support, which capture needs.
+        /// A hardware device with BGRA support, which capture needs. It is multithread protected,
+        /// since the encoder copies frames on it while the transcoder encodes them.
         /// </summary>
         public static IDirect3DDevice CreateDevice()
         {
             using (ID3D11Device d3dDevice = D3D11.D3D11CreateDevice(DriverType.Hardware, DeviceCreationFlags.BgraSupport))
+            using (ID3D11Multithread multithread = d3dDevice.QueryInterface<ID3D11Multithread>())
             using (IDXGIDevice dxgiDevice = d3dDevice.QueryInterface<IDXGIDevice>())
             {
+                multithread.SetMultithreadProtected(true);
                 Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out IntPtr inspectable));
                 try
                 {

@@ -65,7 +65,9 @@ namespace Qualanix.Common.Helpers
             _height = (uint)Math.Min((int)(_bounds.Height * size.Height), size.Height - top) & ~1u;
             _crop = new Box(left, top, 0, left + (int)_width, top + (int)_height, 1);
 
-            // The output keeps the recorded area's aspect and is never larger than the area.
+            // The source has no audio. The output keeps the recorded area's aspect and is never
+            // larger than the area.
+            profile.Audio = null;
             if (profile.Video.Height == 0 || profile.Video.Height > _height)
             {
                 profile.Video.Height = _height;
