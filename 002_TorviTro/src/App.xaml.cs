@@ -118,9 +118,9 @@ namespace TorviTro
         {
             try
             {
-                // Webcam-only recordings never set selectedMonitor, so monitor removal cannot
-                // affect them.
-                if (currentConfiguration.RecordMode == RecordMode.Video) { return false; } // Won't have any monitor info
+                // Only screen recordings set selectedMonitor, so monitor removal cannot affect the
+                // others.
+                if (currentConfiguration.RecordMode != RecordMode.Screen) { return false; } // Won't have any monitor info
                 var monitors = MonitorEnumerationHelper.GetMonitors();
                 foreach (MonitorInfo mon in monitors)
                 {
@@ -435,7 +435,7 @@ namespace TorviTro
                     {
                         // Only the non-editor bubble type is cast here, because the editor bubble
                         // is a different class.
-                        if (currentConfiguration.Camera.EditorModeScreenRecording == false)
+                        if (currentConfiguration?.Camera?.EditorModeScreenRecording != true)
                         {
                             ((CameraPreviewBubble)cameraBubbleWindow).Dismissed += DismissPreviewCanvas;
                         }
@@ -678,7 +678,8 @@ namespace TorviTro
                     new RecordEventArgs
                     {
                         Message = "Controller failed " + e?.ToString(),
-                        Status = CurrentRecordingStatus.Failed
+                        Status = CurrentRecordingStatus.Failed,
+                        Exception = e
                     }
                 );
             }

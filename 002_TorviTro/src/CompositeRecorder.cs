@@ -109,6 +109,10 @@ namespace TorviTro
                     activeRecorderObjectList.Add(screenRecordingObject);
                 }
 
+                // Failures and timeouts are reported through RecordFailed, not thrown, so the
+                // result is not checked here.
+                await CheckForTaskCompletion(recorderTaskList);
+
                 // Volume readings need a non-zero interval, an enabled microphone and a successful
                 // InitializeVolume; a missing volume section leaves the timer off.
                 if((config.VolumeConfig?.Interval ?? 0) != 0 && (config.DeviceAudio != null))
@@ -120,10 +124,6 @@ namespace TorviTro
                         volumeTimer.Start();
                     }
                 }
-
-                // Failures and timeouts are reported through RecordFailed, not thrown, so the
-                // result is not checked here.
-                await CheckForTaskCompletion(recorderTaskList);
             }
             catch (Exception e)
             {

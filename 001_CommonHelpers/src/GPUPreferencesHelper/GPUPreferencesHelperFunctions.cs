@@ -17,7 +17,7 @@ namespace CommonHelpers.GPUPreferencesHelper
                 var key = GetGpuPreferenceRegistryKey(true);
                 // The value name is the full path of the running executable; DeleteValue throws
                 // ArgumentException when no such value exists, which is ignored.
-                key.DeleteValue(Assembly.GetEntryAssembly().Location);
+                key.DeleteValue(Environment.ProcessPath);
             }
             catch (ArgumentException)
             {
@@ -34,7 +34,7 @@ namespace CommonHelpers.GPUPreferencesHelper
             var key = GetGpuPreferenceRegistryKey(true);
             // Stored as "GpuPreference=N" with N the integer of the enum, under the executable
             // path as value name.
-            key.SetValue(Assembly.GetEntryAssembly().Location, $"GpuPreference={(int)preference}");
+            key.SetValue(Environment.ProcessPath, $"GpuPreference={(int)preference}");
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace CommonHelpers.GPUPreferencesHelper
                 var key = GetGpuPreferenceRegistryKey(false);
                 // Returns null when no preference is set for this executable; any exception yields
                 // an empty string instead.
-                return key.GetValue(Assembly.GetEntryAssembly().Location) as string;
+                return key.GetValue(Environment.ProcessPath) as string;
             }
             catch (Exception)
             {

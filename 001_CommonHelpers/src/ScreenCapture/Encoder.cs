@@ -169,9 +169,13 @@ namespace Qualanix.Common.Helpers
             }
         }
 
+        /// <summary>
+        /// Raised on the thread pool: the handlers stop the encoder, and Stop waits for the
+        /// transcode whose thread met the failure.
+        /// </summary>
         private void OnEncodeFailed(Exception e)
         {
-            EncodeFailed?.Invoke(this, new EncoderEventArgs(EncoderEventStatus.Failed, e.Message));
+            Task.Run(() => EncodeFailed?.Invoke(this, new EncoderEventArgs(EncoderEventStatus.Failed, e.Message)));
         }
     }
 }
