@@ -249,8 +249,10 @@ namespace CommonHelpers
 
             try
             {
-                // The enumerator is not disposed here.
-                devicesCollection = (new MMDeviceEnumerator()).EnumerateAudioEndPoints(dataFlow, deviceState);
+                using (var enumerator = new MMDeviceEnumerator())
+                {
+                    devicesCollection = enumerator.EnumerateAudioEndPoints(dataFlow, deviceState);
+                }
             }
             catch (Exception ex)
             {

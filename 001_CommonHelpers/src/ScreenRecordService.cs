@@ -260,6 +260,7 @@ namespace CommonHelpers
             // The stage at the time of failure is added to the message so the log shows where
             // recording broke.
             args.Exception = new Exception(e.Message + " " + currentRecordingStatus.ToString());
+            args.Message = args.Exception.Message;
             RecordFailed?.Invoke(this, args);
             ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>()
             .LogMessage(args.Message, BreadcrumbLevel.Error, "screen");

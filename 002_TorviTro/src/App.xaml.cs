@@ -575,14 +575,14 @@ namespace TorviTro
         private async void RecordingFailed(object sender, RecordEventArgs e)
         {
             errored = true;
-            // Only the first failure's exception is kept. Later failures only overwrite its
+            // Only the first failure's exception is kept. Later failures add a line to its
             // extra-info text.
             if (recorderException == null) { recorderException = e.Exception; }
             if (recorderException != null)
             {
                 if (recorderException.Data.Contains(ExceptionInfo.ExtraInfo))
                 {
-                    recorderException.Data[ExceptionInfo.ExtraInfo] = "/n" + 
+                    recorderException.Data[ExceptionInfo.ExtraInfo] += "\n" + 
                                                                         e.recorderType.ToString() +
                                                                         " " +
                                                                         e.Status.ToString() +
@@ -795,6 +795,7 @@ namespace TorviTro
             catch (Exception ex)
             {
                 ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(ex);
+                e.CommandFailed(ex);
             }
         }
 
@@ -912,7 +913,7 @@ namespace TorviTro
                 EmitRecordingStarting();
 
                 // Started is set only after the recorder start returns. An exception here is
-                // logged and leaves the state at Starting.
+                // reported as a recording failure, which stops the recording and quits.
                 await recorder.StartAsync();
                 SetState(AppState.Started);
 
@@ -921,7 +922,10 @@ namespace TorviTro
                 recordingControl.Mode = RecordingControlMode.Stop;
                 recordTimer?.Start();
                 EmitRecordingStarted();
-            } catch (Exception e) { ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e); }
+            } catch (Exception e) {
+                ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e);
+                RecordingFailed(this, new RecordEventArgs { Message = e.Message, Status = CurrentRecordingStatus.Failed, Exception = e });
+            }
         }
 
         private async Task StartWebcamRecordingAsync()
@@ -937,7 +941,10 @@ namespace TorviTro
                 recordingControl.Mode = RecordingControlMode.Stop;
                 SetState(AppState.Started);
                 EmitRecordingStarted();
-            } catch (Exception e) { ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e); }
+            } catch (Exception e) {
+                ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e);
+                RecordingFailed(this, new RecordEventArgs { Message = e.Message, Status = CurrentRecordingStatus.Failed, Exception = e });
+            }
         }
 
         private async Task StartAudioRecordingAsync()

@@ -63,8 +63,8 @@ namespace TorviTro
 		}
 
 		/// <summary>
-		/// When the camera is not accessible, neither timer is created, so Reset, SourceSet and
-		/// SetPreview would dereference a null sourceSetTimer on that path.
+		/// When the camera is not accessible, neither timer is created; Reset, SourceSet and
+		/// SetPreview then skip the timer.
 		/// </summary>
 		public CameraPreviewBubble(CameraBubbleProperties cameraBubbleProperties)
 		{
@@ -103,7 +103,7 @@ namespace TorviTro
 		/// </summary>
 		public void Reset()
 		{
-			sourceSetTimer.Stop();
+			sourceSetTimer?.Stop();
 			lblInitializing.Visibility = Visibility.Visible;
 			lblCameraFailed.Visibility = Visibility.Hidden;
 		}
@@ -112,7 +112,7 @@ namespace TorviTro
 		{
 			lblInitializing.Visibility = Visibility.Hidden;
 			lblCameraFailed.Visibility = Visibility.Visible;
-			sourceSetTimer.Stop();
+			sourceSetTimer?.Stop();
 		}
 
 		public void SetVisibility(bool visiblity = true)
@@ -142,7 +142,7 @@ namespace TorviTro
 			Preview.Background = previewBrush;
 			// Arms the failure timeout; the label changes to "Camera failed" unless Reset stops
 			// the timer first.
-			sourceSetTimer.Start();
+			sourceSetTimer?.Start();
 		}
 
 		/// <summary>

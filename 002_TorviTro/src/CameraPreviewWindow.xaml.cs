@@ -45,7 +45,7 @@ namespace TorviTro
 			InitializeComponent();
 			// Zero or null (the default) selects the configured maximum fraction of the screen;
 			// any other value is a whole percent, such as 25 becoming 0.25.
-			_cameraPreviewSizePercentage = cameraPreviewSizePercentage == 0 ? Settings.Default.CameraPreviewMaxPercentageOfScreen : cameraPreviewSizePercentage.Value / 100d;
+			_cameraPreviewSizePercentage = (cameraPreviewSizePercentage ?? 0) == 0 ? Settings.Default.CameraPreviewMaxPercentageOfScreen : cameraPreviewSizePercentage.Value / 100d;
 			// Hide messages
 			lblCameraFailed.Visibility = Visibility.Hidden;
 			if (!cameraAccessible)
@@ -67,7 +67,7 @@ namespace TorviTro
 
 		public void Reset()
 		{
-			sourceSetTimer.Stop();
+			sourceSetTimer?.Stop();
 			lblCameraFailed.Visibility = Visibility.Hidden;
 			lblInitializing.Visibility = Visibility.Visible;
 		}
@@ -76,7 +76,7 @@ namespace TorviTro
 		{
 			lblCameraFailed.Visibility = Visibility.Visible;
 			lblInitializing.Visibility = Visibility.Hidden;
-			sourceSetTimer.Stop();
+			sourceSetTimer?.Stop();
 		}
 
 		public Canvas PreviewCanvas => null;
@@ -88,7 +88,7 @@ namespace TorviTro
 
 			PreviewImage.Source = PreviewSource;
 			SetWindowSize(width, height, monitor);
-			sourceSetTimer.Start();
+			sourceSetTimer?.Start();
 		}
 
 		/// <summary>

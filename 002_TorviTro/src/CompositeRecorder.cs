@@ -120,6 +120,7 @@ namespace TorviTro
                     if((config.DeviceAudio?.Enabled ?? false) && microphoneRecordingObject.InitializeVolume())
                     {
                         volumeTimer.Interval = (int)config.VolumeConfig?.Interval;
+                        volumeTimer.Tick -= VolumeTimer_Tick;
                         volumeTimer.Tick += VolumeTimer_Tick;
                         volumeTimer.Start();
                     }
@@ -196,8 +197,12 @@ namespace TorviTro
                 // Without this clear, the prepare check would also look at the configure tasks.
                 recorderTaskList.Clear();
 
-                // Handlers are added on every call, so calling StartAsync more than once raises
-                // RecordFailed more than once for each failure.
+                // Handlers are removed before they are added, so calling StartAsync more than once
+                // raises RecordFailed once for each failure.
+                this.cameraRecordingObject.RecordFailed -= CameraRecordingObject_RecordFailed;
+                this.microphoneRecordingObject.RecordFailed -= MicrophoneRecordingObject_RecordFailed;
+                this.screenRecordingObject.RecordFailed -= ScreenRecordingObject_RecordFailed;
+                this.loopbackRecordingObject.RecordFailed -= LoopbackRecordingObject_RecordFailed;
                 this.cameraRecordingObject.RecordFailed += new Windows.Foundation.TypedEventHandler<object, RecordEventArgs>(CameraRecordingObject_RecordFailed);
                 this.microphoneRecordingObject.RecordFailed += new Windows.Foundation.TypedEventHandler<object, RecordEventArgs>(MicrophoneRecordingObject_RecordFailed);
                 this.screenRecordingObject.RecordFailed += new Windows.Foundation.TypedEventHandler<object, RecordEventArgs>(ScreenRecordingObject_RecordFailed);
@@ -233,6 +238,7 @@ namespace TorviTro
             } catch(Exception e)
             {
                 ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e);
+                this.RecordFailed(this, new RecordEventArgs() { Message = e.Message, Exception = e, Status = CurrentRecordingStatus.Failed });
             }
 
 
@@ -403,8 +409,8 @@ namespace TorviTro
 
         private void PlayBeep()
         {
-            // The file path is relative, so it is looked up from the process's working directory.
-            using (SoundPlayer player = new SoundPlayer("recording-started.wav"))
+            // The file is looked up beside the executable, whatever the working directory.
+            using (SoundPlayer player = new SoundPlayer(System.IO.Path.Combine(AppContext.BaseDirectory, "recording-started.wav")))
             {
                 player.PlaySync();
             }

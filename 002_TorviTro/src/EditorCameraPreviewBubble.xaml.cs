@@ -54,7 +54,7 @@ namespace TorviTro
 			lblCameraFailed.Visibility = Visibility.Hidden;
 
 			// Without camera access the window shows the failure text and returns early, so the
-			// timers stay null and Reset, SourceSet and SetPreview would throw.
+			// timers stay null and Reset, SourceSet and SetPreview skip them.
 			if (!cameraBubbleProperties.isCameraAccessible)
 			{
 				FailureReason.Text = "Insufficient Permissions";
@@ -97,7 +97,7 @@ namespace TorviTro
 		/// </summary>
 		public void Reset()
 		{
-			sourceSetTimer.Stop();
+			sourceSetTimer?.Stop();
 			lblInitializing.Visibility = Visibility.Visible;
 			lblCameraFailed.Visibility = Visibility.Hidden;
 		}
@@ -127,7 +127,7 @@ namespace TorviTro
 		{
 			lblInitializing.Visibility = Visibility.Hidden;
 			lblCameraFailed.Visibility = Visibility.Visible;
-			sourceSetTimer.Stop();
+			sourceSetTimer?.Stop();
 			return;
 		}
 
@@ -152,7 +152,7 @@ namespace TorviTro
 			Preview.Background = previewBrush;
 			// The timeout starts only after StartPreview completes; something must call Reset to
 			// stop it, or the failure label appears.
-			sourceSetTimer.Start();
+			sourceSetTimer?.Start();
 		}
 		private void HideGUI(object sender, EventArgs e)
 		{

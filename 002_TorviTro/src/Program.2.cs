@@ -322,19 +322,21 @@ namespace TorviTro
                             ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().LogMessage("Starting the WPF app");
                             
                             App app = new App(opts);
-                            // exitCode is only set from the app; if the app fails to start, the
-                            // caught exception leaves it at 0.
+                            // exitCode is set from the app; if the app fails to start, the caught
+                            // exception sets it to Error.
                             exitCode = app.Run();
                         }
                         catch (TorviTroException e)
                         { 
                             ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e);
                             logger.Exception(e, ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().IsUserErrorTrigger());
+                            exitCode = (int)ExitCode.Error;
                         }
                         catch (Exception e)
                         {
                             ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e);
                             logger.Exception(e, ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().IsUserErrorTrigger());
+                            exitCode = (int)ExitCode.Error;
                         }
                     }).WithParsed<ListAudioOptions>(opts=>
                     {

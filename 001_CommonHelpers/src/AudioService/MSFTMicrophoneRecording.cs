@@ -73,6 +73,7 @@ namespace CommonHelpers.AudioService
                 // Cleared first and set again only on success, so after a failed Refresh the next
                 // ConfigureSettings sees a changed id and retries.
                 this.deviceId = string.Empty;
+                audioReaderAvailable = true;
                 if (mediaCapture != null)
                 {
                     mediaCapture.Dispose();
@@ -272,6 +273,11 @@ namespace CommonHelpers.AudioService
             {
                 currentRecordingStatus = CurrentRecordingStatus.PrepareToStartInit;
                 // Needs the MediaCapture from Refresh. Stop disposes it and sets it to null.
+                // Removed first, so a repeated call does not subscribe the handlers twice.
+                mediaCapture.Failed -= this.MediaCapture_Failed;
+                mediaCapture.RecordLimitationExceeded -= this.MediaCapture_RecordLimitationExceeded;
+                mediaCapture.ThermalStatusChanged -= this.MediaCapture_ThermalStatusChanged;
+                mediaCapture.CaptureDeviceExclusiveControlStatusChanged -= this.MediaCapture_CaptureDeviceExclusiveControlStatusChanged;
                 mediaCapture.Failed += this.MediaCapture_Failed;
                 mediaCapture.RecordLimitationExceeded += this.MediaCapture_RecordLimitationExceeded;
                 mediaCapture.ThermalStatusChanged += this.MediaCapture_ThermalStatusChanged;
@@ -374,6 +380,7 @@ namespace CommonHelpers.AudioService
             try
             {
                 currentRecordingStatus = CurrentRecordingStatus.StartInit;
+                streamOffset = TimeSpan.Zero;
                 // Recording starts before the frame reader. A reader that fails to start only
                 // disables offset tracking and does not fail Start.
                 await this._mediaRecording.StartAsync();
@@ -422,17 +429,31 @@ namespace CommonHelpers.AudioService
                     var recordResult = await _mediaRecording.StopWithResultAsync();
                     // Until now streamOffset held the time of the most recent frame. Subtracting
                     // the recorded length moves it back toward the start. For example, a last
-                    // frame at 310 s with a 10 s RecordDuration gives 300 s.
-                    streamOffset = streamOffset - recordResult.RecordDuration;
+                    // frame at 310 s with a 10 s RecordDuration gives 300 s. With no frame it
+                    // stays zero.
+                    if (streamOffset > TimeSpan.Zero)
+                    {
+                        streamOffset = streamOffset - recordResult.RecordDuration;
+                    }
                     await this._mediaRecording.FinishAsync();
                     this.isRecording = false;
                 }
 
-                // After this a new Refresh is needed before the recorder can be prepared again.
+                if (mediaFrameReader != null)
+                {
+                    await mediaFrameReader.StopAsync();
+                    mediaFrameReader.FrameArrived -= MediaFrameReader_AudioFrameArrived;
+                    mediaFrameReader.Dispose();
+                    mediaFrameReader = null;
+                }
+
+                // The device id is cleared with the capture, so the next ConfigureSettings runs
+                // Refresh again before the recorder is prepared.
                 if (mediaCapture != null)
                 {
                     this.mediaCapture.Dispose();
                     this.mediaCapture = null;
+                    this.deviceId = string.Empty;
                 }
 
 
@@ -502,6 +523,7 @@ namespace CommonHelpers.AudioService
             argts.Status = CurrentRecordingStatus.Failed;
             // Adds the recording status at the time of failure to the device's message.
             argts.Exception = new Exception(errorEventArgs.Message + " " + currentRecordingStatus.ToString());
+            argts.Message = argts.Exception.Message;
             ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(argts.Message, Sentry.BreadcrumbLevel.Error, "microphone");
             RecordFailed(this, argts);
         }

@@ -369,6 +369,7 @@ namespace CommonHelpers.AudioService
             captureComputerAudio?.Dispose();
             waveOutEvent?.Dispose();
             selectedDevice?.Dispose();
+            selectedDevice = null;
         }
 
         #endregion Methods

@@ -138,7 +138,7 @@ namespace CommonHelpers.CameraService
 
                 try
                 {
-                    MediaCapture testCapture = new MediaCapture();
+                    using MediaCapture testCapture = new MediaCapture();
                     MediaCaptureInitializationSettings settings = new MediaCaptureInitializationSettings()
                     {
                         StreamingCaptureMode = StreamingCaptureMode.Video
@@ -168,9 +168,10 @@ namespace CommonHelpers.CameraService
                     mediaCapture.CameraStreamState == Windows.Media.Devices.CameraStreamState.Streaming)
                 {
 
-                    // The native sink is disposed before StopPreviewAsync is awaited.
-                    _previewNative.Dispose();
+                    // The native sink is disposed only after StopPreviewAsync, once no frame can
+                    // reach it.
                     await mediaCapture.StopPreviewAsync();
+                    _previewNative.Dispose();
                     isPreviewing = false;
                 }
             }
@@ -328,9 +329,12 @@ namespace CommonHelpers.CameraService
             {
                 currentRecordingStatus = CurrentRecordingStatus.PrepareToStartInit;
 
-                // Handlers are added on every call to PrepareToStart. Repeated calls on the same
-                // MediaCapture stack duplicate subscriptions, and each event then raises
-                // RecordFailed more than once.
+                // Handlers are removed before they are added, so repeated calls on the same
+                // MediaCapture raise RecordFailed once for each event.
+                mediaCapture.Failed -= MediaCapture_Failed;
+                mediaCapture.RecordLimitationExceeded -= MediaCapture_RecordLimitationExceeded;
+                mediaCapture.ThermalStatusChanged -= MediaCapture_ThermalStatusChanged;
+                mediaCapture.CaptureDeviceExclusiveControlStatusChanged -= MediaCapture_CaptureDeviceExclusiveControlStatusChanged;
                 mediaCapture.Failed += MediaCapture_Failed;
                 mediaCapture.RecordLimitationExceeded += MediaCapture_RecordLimitationExceeded;
                 mediaCapture.ThermalStatusChanged += MediaCapture_ThermalStatusChanged;
@@ -399,9 +403,7 @@ namespace CommonHelpers.CameraService
                 };
             }
 
-            // Once recording has started, the status reads StopFinish, so GetCurrentRecorderState
-            // returns that value while recording is running.
-            currentRecordingStatus = CurrentRecordingStatus.StopFinish;
+            currentRecordingStatus = CurrentRecordingStatus.StartFinish;
             return new RecorderTaskActionResult
             {
                 result = true,
@@ -420,10 +422,12 @@ namespace CommonHelpers.CameraService
                     var stopResponse = await mediaRecording.StopWithResultAsync();
                     // The offset is the system-relative time of the first recorded frame: the last
                     // frame's system time minus the recording length. For example, a last frame at
-                    // 95 s with a duration of 90 s gives 5 s. This assumes LastFrame carries a
-                    // system-relative time; if it does not, reading Value throws and Stop reports
-                    // failure.
-                    streamOffset = stopResponse.LastFrame.SystemRelativeTime.Value - stopResponse.RecordDuration;
+                    // 95 s with a duration of 90 s gives 5 s. Without a last frame or its
+                    // system-relative time the offset stays zero.
+                    if (stopResponse.LastFrame?.SystemRelativeTime != null)
+                    {
+                        streamOffset = stopResponse.LastFrame.SystemRelativeTime.Value - stopResponse.RecordDuration;
+                    }
 
                     // FinishAsync runs after the stop, so the file is finalized before the capture
                     // object is disposed below.
@@ -436,13 +440,14 @@ namespace CommonHelpers.CameraService
                     if (isPreviewing)
                     {
                         // Preview is stopped before the capture object is disposed. Stop also
-                        // releases the camera, so a new recording needs ConfigureSettings or
-                        // Refresh again.
+                        // releases the camera and clears the device id, so the next
+                        // ConfigureSettings or StartPreview runs Refresh again.
                         await StopPreview();
                     }
 
                     mediaCapture.Dispose();
                     mediaCapture = null;
+                    deviceId = string.Empty;
                 }
             }
             catch (Exception e)
@@ -519,6 +524,7 @@ namespace CommonHelpers.CameraService
                 Status = CurrentRecordingStatus.Failed,
                 Exception = new Exception(errorEventArgs.Message + " " + errorEventArgs.Code + " " + currentRecordingStatus)
             };
+            recordEventArgs.Message = recordEventArgs.Exception.Message;
 
             ILoggingService loggingService = ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>();
             loggingService.LogMessage(recordEventArgs.Message, Sentry.BreadcrumbLevel.Error, "camera");

@@ -56,7 +56,7 @@ namespace CommonHelpers.ErrorCode
         {
             try
             {
-                EventLog eventLog = new EventLog();
+                using EventLog eventLog = new EventLog();
                 eventLog.Log = "Application";
                 eventLog.Source = "Application Error";
                 // Source is only set on the reader; entries of the whole Application log are read,
@@ -64,8 +64,8 @@ namespace CommonHelpers.ErrorCode
                 if (eventLog.Entries == null || eventLog.Entries.Count < 1) return;
                 int lastEntryIndex = eventLog.Entries.Count - 1;
                 // Scans at most the newest 1000 entries; for 50 entries it checks indices 49 down
-                // to 1, so index 0 is never read.
-                int lastCheckpoint = Math.Max(lastEntryIndex - 1000, 0);
+                // to 0.
+                int lastCheckpoint = Math.Max(lastEntryIndex - 1000, -1);
                 // i counts only error entries found, so the loop stops after n errors or when the
                 // scan window ends.
                 for (int i = 0, k = lastEntryIndex; k > lastCheckpoint && i < n; k--)

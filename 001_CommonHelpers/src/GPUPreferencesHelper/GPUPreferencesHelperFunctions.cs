@@ -14,7 +14,7 @@ namespace CommonHelpers.GPUPreferencesHelper
         {
             try
             {
-                var key = GetGpuPreferenceRegistryKey(true);
+                using var key = GetGpuPreferenceRegistryKey(true);
                 // The value name is the full path of the running executable; DeleteValue throws
                 // ArgumentException when no such value exists, which is ignored.
                 key.DeleteValue(Environment.ProcessPath);
@@ -31,7 +31,7 @@ namespace CommonHelpers.GPUPreferencesHelper
         /// <param name="preference"></param>
         public static void SetGpuPreference(GpuPreference preference)
         {
-            var key = GetGpuPreferenceRegistryKey(true);
+            using var key = GetGpuPreferenceRegistryKey(true);
             // Stored as "GpuPreference=N" with N the integer of the enum, under the executable
             // path as value name.
             key.SetValue(Environment.ProcessPath, $"GpuPreference={(int)preference}");
@@ -46,23 +46,24 @@ namespace CommonHelpers.GPUPreferencesHelper
         {
             // Opened read-only; writable handles are opened separately only when a subkey must be
             // created.
-            var softwareKey = Registry.CurrentUser.OpenSubKey("Software");
+            using var softwareKey = Registry.CurrentUser.OpenSubKey("Software");
             Func<RegistryKey, string, string, bool, RegistryKey> openSubKey = (grandParent, parentName, keyName, write) =>
             {
-                var parentKey = grandParent.OpenSubKey(parentName);
+                using var parentKey = grandParent.OpenSubKey(parentName);
                 // Create key if doesn't exist to ensure OpenSubKey doesn't return null
                 if (Array.Find(parentKey.GetSubKeyNames(), k => k == keyName) == null)
                 {
-                    grandParent.OpenSubKey(parentName, true).CreateSubKey(keyName);
+                    using var writableParent = grandParent.OpenSubKey(parentName, true);
+                    writableParent.CreateSubKey(keyName).Dispose();
                 }
 
                 // Reopened from the read-only parent, with write access only when requested.
                 return parentKey.OpenSubKey(keyName, write);
             };
-            var microsoftKey = softwareKey.OpenSubKey("Microsoft");
+            using var microsoftKey = softwareKey.OpenSubKey("Microsoft");
             // Ensures DirectX exists first, otherwise the next call would get null from
             // OpenSubKey("DirectX").
-            openSubKey(softwareKey, "Microsoft", "DirectX", false);
+            openSubKey(softwareKey, "Microsoft", "DirectX", false)?.Dispose();
             // HKCU\Software\Microsoft\DirectX\UserGpuPreferences
             return openSubKey(microsoftKey, "DirectX", "UserGpuPreferences", forWrite);
         }
@@ -71,7 +72,7 @@ namespace CommonHelpers.GPUPreferencesHelper
         {
             try
             {
-                var key = GetGpuPreferenceRegistryKey(false);
+                using var key = GetGpuPreferenceRegistryKey(false);
                 // Returns null when no preference is set for this executable; any exception yields
                 // an empty string instead.
                 return key.GetValue(Environment.ProcessPath) as string;
