@@ -124,12 +124,13 @@ namespace CommonHelpers
                             // duplicate key and the exception escapes this method.
                             if (mmDevice.ID.Contains(device.Id) || device.Id.Contains(mmDevice.ID))
                             {
+                                using var audioClient = mmDevice.AudioClient;
                                 var tempDevice = new CaptureDevice()
                                 {
                                     Id = device.Id,
                                     Name = device.Name,
                                     IsDefault = device.Id == defaultId,
-                                    NumChannels = mmDevice.AudioClient.MixFormat.Channels,
+                                    NumChannels = audioClient.MixFormat.Channels,
                                     ChannelNames = new List<string>()
                                 };
                                 ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().LogMessage("Number of channels: " + tempDevice.NumChannels);
