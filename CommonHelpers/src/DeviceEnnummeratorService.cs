@@ -35,16 +35,16 @@ namespace CommonHelpers
                 {
                     return devices;
                 }
-                DeviceInformationCollection c = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
-                foreach (DeviceInformation d in c)
+                DeviceInformationCollection deviceInformationCollection = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
+                foreach (DeviceInformation device in deviceInformationCollection)
                 {
                     // Devices with no Id or Name are skipped because Id is the dictionary key and
                     // Name is shown to the user. They are still logged.
-                    if (!string.IsNullOrEmpty(d.Id) && !string.IsNullOrEmpty(d.Name))
+                    if (!string.IsNullOrEmpty(device.Id) && !string.IsNullOrEmpty(device.Name))
                     {
-                        devices.Add(d.Id, new CaptureDevice() { Id = d.Id, Name = d.Name, IsDefault = false });
+                        devices.Add(device.Id, new CaptureDevice() { Id = device.Id, Name = device.Name, IsDefault = false });
                     }
-                    ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(" GetVideoCaptureDevices device " + d.Name);
+                    ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(" GetVideoCaptureDevices device " + device.Name);
                 }
             }
             catch(Exception ex)

@@ -58,12 +58,12 @@ namespace CommonHelpers
         /// Runs synchronously despite its name. On failure the returned status is the stage
         /// reached, which is ConfigureInit here, and the exception is logged instead of thrown.
         /// </summary>
-        public RecorderTaskActionResult ConfigureAsync(MonitorInfo i, Windows.Foundation.Rect bounds, string fileName, uint height, bool hwAccelaration, long startTime)
+        public RecorderTaskActionResult ConfigureAsync(MonitorInfo monitor, Windows.Foundation.Rect bounds, string fileName, uint height, bool hwAccelaration, long startTime)
         {
             try
             {
                 currentRecordingStatus = CurrentRecordingStatus.ConfigureInit;
-                _item = CaptureHelper.CreateItemForMonitor(i.Hmon);
+                _item = CaptureHelper.CreateItemForMonitor(monitor.Hmon);
                 _device = Direct3D11Helper.CreateDevice();
                 _bounds = bounds;
                 // The full path is stored before the empty check, so GetFilePath returns the bad

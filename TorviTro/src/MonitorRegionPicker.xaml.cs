@@ -74,10 +74,10 @@ namespace TorviTro
         {
             foreach (var child in MainCanvas.Children)
             {
-                if (child is Rectangle)
+                if (child is Rectangle rectangle)
                 {
-                    (child as Rectangle).Width = 0;
-                    (child as Rectangle).Height = 0;
+                    rectangle.Width = 0;
+                    rectangle.Height = 0;
                     RecordGrid.Visibility = Visibility.Hidden;
                 }
             }
@@ -261,48 +261,48 @@ namespace TorviTro
                 if (result.HasValue)
                 {
                    
-                    Rect screenRectaggle = result.Value;
+                    Rect screenRectangle = result.Value;
                     // Clips to the window, then trims each side down to an even number; for
                     // example 301.4 becomes 300.4, since only the whole part is tested.
-                    screenRectaggle = Rect.Intersect(screenRectaggle,
+                    screenRectangle = Rect.Intersect(screenRectangle,
                         new Rect(0, 0, this.Width, this.Height));
-                    screenRectaggle.Width = screenRectaggle.Width - (int)screenRectaggle.Width % 2;
-                    screenRectaggle.Height = screenRectaggle.Height - (int)screenRectaggle.Height % 2; ;
+                    screenRectangle.Width = screenRectangle.Width - (int)screenRectangle.Width % 2;
+                    screenRectangle.Height = screenRectangle.Height - (int)screenRectangle.Height % 2;
 
                     // Raises height to at least 200 and pulls the top up when the area would pass
                     // the bottom edge. Width gets the same treatment.
-                    if (screenRectaggle.Height < 200)
+                    if (screenRectangle.Height < 200)
                     {
-                        screenRectaggle.Height = 200;
+                        screenRectangle.Height = 200;
 
-                        if (screenRectaggle.Y + screenRectaggle.Height > this.Height)
+                        if (screenRectangle.Y + screenRectangle.Height > this.Height)
                         {
-                            screenRectaggle.Y -= (screenRectaggle.Y + screenRectaggle.Height - this.Height);
+                            screenRectangle.Y -= (screenRectangle.Y + screenRectangle.Height - this.Height);
                         }
                     }
 
-                    if (screenRectaggle.Width < 200)
+                    if (screenRectangle.Width < 200)
                     {
-                        screenRectaggle.Width = 200;
+                        screenRectangle.Width = 200;
 
-                        if (screenRectaggle.X + screenRectaggle.Width > this.Width)
+                        if (screenRectangle.X + screenRectangle.Width > this.Width)
                         {
-                            screenRectaggle.X -= (screenRectaggle.X + screenRectaggle.Width - this.Width);
+                            screenRectangle.X -= (screenRectangle.X + screenRectangle.Width - this.Width);
                         }
                     }
 
                     // Turns pixels into fractions of the window; for example X 480 on a 1920-wide
                     // window becomes 0.25.
-                    screenRectaggle.X = Math.Abs(screenRectaggle.X / this.Width);
-                    screenRectaggle.Y = Math.Abs(screenRectaggle.Y / this.Height);
-                    screenRectaggle.Width = screenRectaggle.Width / this.Width;
-                    screenRectaggle.Height = screenRectaggle.Height / this.Height;
+                    screenRectangle.X = Math.Abs(screenRectangle.X / this.Width);
+                    screenRectangle.Y = Math.Abs(screenRectangle.Y / this.Height);
+                    screenRectangle.Width = screenRectangle.Width / this.Width;
+                    screenRectangle.Height = screenRectangle.Height / this.Height;
 
                     // Limits to 1 when the 200 minimum is bigger than the window.
-                    if (screenRectaggle.Width > 1) screenRectaggle.Width = 1;
-                    if (screenRectaggle.Height > 1) screenRectaggle.Height = 1;
+                    if (screenRectangle.Width > 1) screenRectangle.Width = 1;
+                    if (screenRectangle.Height > 1) screenRectangle.Height = 1;
 
-                    selectionRectangle = screenRectaggle;
+                    selectionRectangle = screenRectangle;
 
                     monitorMemoryAreaPreferences.SaveMonitorInfo(monitor);
 
@@ -316,7 +316,7 @@ namespace TorviTro
                         Top = result?.Top,
                         SelectionStart = selectionStart,
                         SelectionEnd = selectionCurrent,
-                        SelectedRectangle = screenRectaggle
+                        SelectedRectangle = screenRectangle
                     });
                     selectionStart = null;
                 }
