@@ -49,13 +49,13 @@ namespace TorviTro
         {   if (options.ResetSettings) { UserPreferencesGlobalInfo.Reset = true; }
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             InitializeComponent();
-            Current.DispatcherUnhandledException += new DispatcherUnhandledExceptionEventHandler(UnhandledException);
+            Current.DispatcherUnhandledException += UnhandledException;
 
             logger = new Logger(Console.Out, new JsonFormatter());
 
             deviceWatcher = new ManagementEventWatcher();
             WqlEventQuery query = new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 3");
-            deviceWatcher.EventArrived += new EventArrivedEventHandler(DeviceWatcher_EventArrived);
+            deviceWatcher.EventArrived += DeviceWatcher_EventArrived;
             deviceWatcher.Query = query;
             deviceWatcher.Start();
             SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
@@ -600,7 +600,7 @@ namespace TorviTro
            
             // Make sure recording is stopped, since the app won't know when it has actually failed
             ServiceLocator.Instance.GetService<ILoggingService>().LogMessage("Stopping recording because recording failed");
-            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage($"{e.Message} {e.Status.ToString()}", Sentry.BreadcrumbLevel.Error);
+            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage($"{e.Message} {e.Status}", Sentry.BreadcrumbLevel.Error);
             // StopRecordingAsync returns early unless recording, so a failure before start only
             // quits.
             await StopRecordingAsync();
@@ -840,7 +840,7 @@ namespace TorviTro
             {
                 await ServiceLocator.Instance.GetService<ICameraRecordingInterface>().StopPreview();
             }
-            logger.LogEntry<RememberLogEntry>(new RememberLogEntry() { Action = "remember", Camera = new RememberCamera() { State = RememberCamera.CameraState.Disabled } });
+            logger.LogEntry(new RememberLogEntry() { Action = "remember", Camera = new RememberCamera() { State = RememberCamera.CameraState.Disabled } });
         }
 
         private async void PreviewControls_RecordingStarted_Event(object sender, EventArgs args)
@@ -962,11 +962,11 @@ namespace TorviTro
             Rect emptyRect = new Rect(0, 0, 0, 0);
             if (state == AppState.Starting)
             {
-                logger.LogEntry<CaptureInfoLogEntry>(CaptureInfoLogEntry.FromContents("recording-starting", emptyRect));
+                logger.LogEntry(CaptureInfoLogEntry.FromContents("recording-starting", emptyRect));
             }
             else if (state == AppState.Started)
             {
-                logger.LogEntry<CaptureInfoLogEntry>(CaptureInfoLogEntry.FromContents("recording-started", emptyRect));
+                logger.LogEntry(CaptureInfoLogEntry.FromContents("recording-started", emptyRect));
             }
         }
 
@@ -983,7 +983,7 @@ namespace TorviTro
         private async Task StopRecordingAsync()
         {
             // If we're already stopping, don't do anything else.
-            if (currentState == AppState.Stopping || currentState == AppState.Stopping) { return; }
+            if (currentState == AppState.Stopping) { return; }
 
             if (!IsRecording()) { return; }
             // The state changes before the first await, so concurrent stop requests that arrive

@@ -203,10 +203,10 @@ namespace TorviTro
                 this.microphoneRecordingObject.RecordFailed -= MicrophoneRecordingObject_RecordFailed;
                 this.screenRecordingObject.RecordFailed -= ScreenRecordingObject_RecordFailed;
                 this.loopbackRecordingObject.RecordFailed -= LoopbackRecordingObject_RecordFailed;
-                this.cameraRecordingObject.RecordFailed += new Windows.Foundation.TypedEventHandler<object, RecordEventArgs>(CameraRecordingObject_RecordFailed);
-                this.microphoneRecordingObject.RecordFailed += new Windows.Foundation.TypedEventHandler<object, RecordEventArgs>(MicrophoneRecordingObject_RecordFailed);
-                this.screenRecordingObject.RecordFailed += new Windows.Foundation.TypedEventHandler<object, RecordEventArgs>(ScreenRecordingObject_RecordFailed);
-                this.loopbackRecordingObject.RecordFailed += new Windows.Foundation.TypedEventHandler<object, RecordEventArgs>(LoopbackRecordingObject_RecordFailed);
+                this.cameraRecordingObject.RecordFailed += CameraRecordingObject_RecordFailed;
+                this.microphoneRecordingObject.RecordFailed += MicrophoneRecordingObject_RecordFailed;
+                this.screenRecordingObject.RecordFailed += ScreenRecordingObject_RecordFailed;
+                this.loopbackRecordingObject.RecordFailed += LoopbackRecordingObject_RecordFailed;
 
                 foreach(var recorder in activeRecorderObjectList)
                 {
@@ -394,9 +394,6 @@ namespace TorviTro
 
             foreach (var recorder in this.activeRecorderObjectList)
             {
-                var filepath = recorder.GetFilePath();
-                var recordingType = recorder.GetRecorderType();
-
                 var validationResult = await recorder.VerifyRecording();
                 if(!validationResult.Valid)
                 {

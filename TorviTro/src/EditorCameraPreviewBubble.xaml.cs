@@ -71,9 +71,7 @@ namespace TorviTro
 			// The timer fires after the configured timeout once SetPreview starts it, and switches
 			// the bubble to its failed state unless Reset stops it first.
 			sourceSetTimer.Interval = System.TimeSpan.FromSeconds(Settings.Default.CameraFailureTimeout);
-			sourceSetTimer.Tick += new EventHandler(
-					(source, args) => { this.SourceSet(); }
-				);
+			sourceSetTimer.Tick += (source, args) => SourceSet();
 
 			PreviewWindow.ResizeMode = ResizeMode.NoResize;
 			Visibility = System.Windows.Visibility.Hidden;
@@ -107,8 +105,6 @@ namespace TorviTro
 			base.OnSourceInitialized(e);
 			try
 			{
-				var source = PresentationSource.FromVisual(this) as HwndSource;
-
 				IntPtr mainWindowHandle = new WindowInteropHelper(this).Handle;
 				// Keeps this window out of screen captures, so the bubble does not appear in its
 				// own recording.
@@ -128,7 +124,6 @@ namespace TorviTro
 			lblInitializing.Visibility = Visibility.Hidden;
 			lblCameraFailed.Visibility = Visibility.Visible;
 			sourceSetTimer?.Stop();
-			return;
 		}
 
 		public void SetVisibility(bool visiblity = true)
@@ -161,17 +156,15 @@ namespace TorviTro
 
 		private void ChangeShape(CameraBubbleShape shape)
 		{
-			System.Windows.Media.Geometry fg = null;
+			System.Windows.Media.Geometry geometry = new RectangleGeometry(new Rect(0, 0, Width, Height), 0, 0);
 
-			fg = new RectangleGeometry(new Rect(0, 0, Width, Height), 0, 0);
-
-			Preview.OpacityMask = new DrawingBrush(new GeometryDrawing(Brushes.Black, null, fg));
+			Preview.OpacityMask = new DrawingBrush(new GeometryDrawing(Brushes.Black, null, geometry));
 		}
 
 		private void Window_SourceInitialized(object sender, EventArgs e)
 		{
 			// Gives the labels and the preview the same mask as the current window size.
-			Brush successMaskBrush = lblCameraFailed.OpacityMask = lblInitializing.OpacityMask = Preview.OpacityMask = new DrawingBrush(new GeometryDrawing(Brushes.Black, null, new RectangleGeometry(new Rect(0, 0, Width, Height), 0, 0)));
+			lblCameraFailed.OpacityMask = lblInitializing.OpacityMask = Preview.OpacityMask = new DrawingBrush(new GeometryDrawing(Brushes.Black, null, new RectangleGeometry(new Rect(0, 0, Width, Height), 0, 0)));
 		}
 	}
 }

@@ -51,7 +51,7 @@ namespace TorviTro
 		public void Error(string reason, string details = null, bool isUserError = false)
 		{
 
-			outputWriter.WriteLine(formatter.format(new ErrorLogEntry {Action="error", Name = reason, Description = details, IsUserError = isUserError })); ;
+			outputWriter.WriteLine(formatter.format(new ErrorLogEntry {Action="error", Name = reason, Description = details, IsUserError = isUserError }));
 		}
 
 		public void Exception(TorviTroException e, bool isUserError = false)
@@ -76,7 +76,7 @@ namespace TorviTro
 				extraInfo = e.Data[ExceptionInfo.ExtraInfo].ToString();
 			}
 
-			outputWriter.WriteLine(formatter.format(new ErrorLogEntry { Action = "error", Name = (e.GetType().FullName), Description = (e.Message + extraInfo), IsUserError = isUserError }));
+			outputWriter.WriteLine(formatter.format(new ErrorLogEntry { Action = "error", Name = e.GetType().FullName, Description = e.Message + extraInfo, IsUserError = isUserError }));
 		}
 
 		public void Action ( string action , string message=null , StreamOffsetProperties properties =null)

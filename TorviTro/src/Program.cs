@@ -28,7 +28,7 @@ namespace TorviTro
     /// Process exit codes returned from Main; Error is used when the outer handler catches a
     /// failure.
     /// </summary>
-    enum ExitCode : int
+    enum ExitCode
     {
         Success = 0,
         Dismissed = 1,
@@ -92,7 +92,7 @@ namespace TorviTro
 
                 // Builds its own logger from opts because it runs before the recording window and
                 // has no logger passed in.
-                IFormatter formatter = opts.LogFormat == LogFormat.Human ? new HumanFormatter() as IFormatter : new JsonFormatter(opts.PrettyPrint) as IFormatter;
+                IFormatter formatter = opts.LogFormat == LogFormat.Human ? new HumanFormatter() : new JsonFormatter(opts.PrettyPrint);
 
                 Logger logger = new Logger(Console.Out, formatter);
 
@@ -141,17 +141,16 @@ namespace TorviTro
                 IDictionary<string, IDCCaptureDevice> devices = devicesPromise.Result;
 
                 // Only the devices are printed; the dictionary keys are dropped.
-                List<IDCCaptureDevice> value = new List<IDCCaptureDevice>();
+                List<IDCCaptureDevice> inputs = new List<IDCCaptureDevice>();
                 foreach(KeyValuePair<string,IDCCaptureDevice> device in devices)
                 {
-                    IDCCaptureDevice value2 = device.Value;
-                    value.Add( value2);
+                    inputs.Add(device.Value);
                 }
 
                 DeviceListLogEntry devicelogEntry = new DeviceListLogEntry
                 {
                     Action = "list-" + action + "-inputs",
-                    Inputs = value,
+                    Inputs = inputs,
                 };
 
                 logger.LogEntry(devicelogEntry);
@@ -167,7 +166,7 @@ namespace TorviTro
         /// </summary>
         private static Logger GetLogger(BaseOptions opts)
         {
-            var formatter = opts.LogFormat == LogFormat.Human ? new HumanFormatter() as IFormatter : new JsonFormatter(opts.PrettyPrint) as IFormatter;
+            IFormatter formatter = opts.LogFormat == LogFormat.Human ? new HumanFormatter() : new JsonFormatter(opts.PrettyPrint);
             return new Logger(Console.Out, formatter);
         }
 
@@ -269,7 +268,7 @@ namespace TorviTro
         [STAThread]
         public static int Main(string[] args)
         {
-            int exitCode = 0;
+            int exitCode = (int)ExitCode.Success;
 
             try
             {

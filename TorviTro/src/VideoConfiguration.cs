@@ -24,16 +24,14 @@ namespace TorviTro
     public static VideoConfiguration FromJson(JsonElement videoElement)
     {
       var getProp = ConfigurationParseUtil.PropGetter(videoElement);
-      var videoConfiguration = new VideoConfiguration
+      return new VideoConfiguration
       {
         OutputFile = getProp("output_file"),
-        MaxWidth = getProp("max_width") == null ? (uint?)null : Adapters.ToUInt32(getProp("max_width")),
-        MaxHeight = getProp("max_height") == null ? (uint?)null : Adapters.ToUInt32(getProp("max_height")),
+        MaxWidth = getProp("max_width") == null ? null : Adapters.ToUInt32(getProp("max_width")),
+        MaxHeight = getProp("max_height") == null ? null : Adapters.ToUInt32(getProp("max_height")),
         Monitor = getProp("screen_id"),
         HardwareAcceleration = Adapters.ToBool(getProp("hardware_acceleration"))
       };
-
-      return videoConfiguration;
     }
   }
 }

@@ -13,12 +13,10 @@ namespace TorviTro
         public static VolumeConfiguration FromJson(JsonElement volumeElement)
         {
             var getProp = ConfigurationParseUtil.PropGetter(volumeElement);
-            var videoConfiguration = new VolumeConfiguration
+            return new VolumeConfiguration
             {
                 Interval = Adapters.ToUInt32(getProp("interval"))
             };
-
-            return videoConfiguration;
         }
     }
 }
