@@ -7,7 +7,7 @@ namespace CommonHelpers
         /// <summary>
         /// Returns a result synchronously, unlike the other recorders' configuration methods.
         /// </summary>
-        RecorderTaskActionResult ConfigureAsync(Qualanix.Common.Helpers.MonitorInfo monitor,
+        RecorderTaskActionResult Configure(Qualanix.Common.Helpers.MonitorInfo monitor,
             Windows.Foundation.Rect bounds,
             string fileName,
             uint height,

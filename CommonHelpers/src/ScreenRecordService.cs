@@ -20,7 +20,7 @@ namespace CommonHelpers
 
     /// <summary>
     /// Recorder for one monitor that writes an MP4 file through Encoder. Callers are expected to
-    /// run ConfigureAsync, PrepareToStart, Start and Stop in that order, and each call records its
+    /// run Configure, PrepareToStart, Start and Stop in that order, and each call records its
     /// stage in currentRecordingStatus.
     /// </summary>
     public class ScreenRecordService : IScreenRecordingService, IMediaRecordingInterface
@@ -55,10 +55,10 @@ namespace CommonHelpers
         }
 
         /// <summary>
-        /// Runs synchronously despite its name. On failure the returned status is the stage
+        /// Runs synchronously. On failure the returned status is the stage
         /// reached, which is ConfigureInit here, and the exception is logged instead of thrown.
         /// </summary>
-        public RecorderTaskActionResult ConfigureAsync(MonitorInfo monitor, Windows.Foundation.Rect bounds, string fileName, uint height, bool hwAccelaration, long startTime)
+        public RecorderTaskActionResult Configure(MonitorInfo monitor, Windows.Foundation.Rect bounds, string fileName, uint height, bool hwAccelaration, long startTime)
         {
             try
             {

@@ -275,9 +275,9 @@ namespace TorviTro
             }
 
 
-            // The result of this call is not awaited, so any error it reports does not reach this
+            // The result of this call is not checked, so any error it reports does not reach this
             // method.
-            screenRecordingObject.ConfigureAsync(
+            screenRecordingObject.Configure(
                 monitor,
                 Adapters.ToRect(recordBoundsRatio),
                 config.Screen.OutputFile,

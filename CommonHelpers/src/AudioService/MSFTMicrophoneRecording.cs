@@ -187,28 +187,25 @@ namespace CommonHelpers.AudioService
             try
             {
                 float maxValue = 0;
-                int index = 0;
 
                 var max = 0;
                 // The default NAudio WaveFormat is 16-bit PCM, so each sample is two bytes.
                 // Channels are interleaved and read alike.
                 var bytesPerSample = 2;
-                for (var index2 = 0; index2 < e.BytesRecorded; index2 += bytesPerSample)
+                for (var offset = 0; offset < e.BytesRecorded; offset += bytesPerSample)
                 {
-                    var value = BitConverter.ToInt16(e.Buffer, index2);
+                    var value = BitConverter.ToInt16(e.Buffer, offset);
                     max = Math.Max(max, value);
                 }
 
-                maxValue = 32767;
-
-                index = max;
+                maxValue = short.MaxValue;
 
                 if (maxValue != 0)
                 {
                     // Gives the peak as a fraction of full scale. For example, a peak of 16384
                     // gives about 0.5. Negative samples never raise max, so the level stays
                     // between 0 and 1.
-                    volumeProperties.volumeLevel = (index / maxValue);
+                    volumeProperties.volumeLevel = max / maxValue;
                 }
             }
             catch (Exception ex)
@@ -312,9 +309,7 @@ namespace CommonHelpers.AudioService
                 }
                 
                 // Preparing ahead keeps the later StartAsync call short.
-                var mediaRecording = await mediaCapture.PrepareLowLagRecordToStorageFileAsync(mediaEncodingProfile, tempfile);
-
-                _mediaRecording = mediaRecording;
+                _mediaRecording = await mediaCapture.PrepareLowLagRecordToStorageFileAsync(mediaEncodingProfile, tempfile);
 
                 fileName = null;
                 tempFolder = null;
@@ -486,11 +481,11 @@ namespace CommonHelpers.AudioService
 
         void MediaCapture_CaptureDeviceExclusiveControlStatusChanged(MediaCapture sender, MediaCaptureDeviceExclusiveControlStatusChangedEventArgs args)
         {
-            RecordEventArgs argts = new RecordEventArgs();
-            argts.Status = CurrentRecordingStatus.Failed;
-            argts.Message = "Lost microphone control";
-            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(argts.Message, Sentry.BreadcrumbLevel.Error, "microphone");
-            RecordFailed(this, argts);
+            RecordEventArgs recordEventArgs = new RecordEventArgs();
+            recordEventArgs.Status = CurrentRecordingStatus.Failed;
+            recordEventArgs.Message = "Lost microphone control";
+            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(recordEventArgs.Message, Sentry.BreadcrumbLevel.Error, "microphone");
+            RecordFailed(this, recordEventArgs);
         }
 
         void MediaCapture_ThermalStatusChanged(MediaCapture sender, object args)
@@ -501,31 +496,31 @@ namespace CommonHelpers.AudioService
                 // not overheaed... no need to continue
                 return;
             }
-            RecordEventArgs argts = new RecordEventArgs();
-            argts.Status = CurrentRecordingStatus.Failed;
-            argts.Message = "Microphone overheated";
-            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(argts.Message, Sentry.BreadcrumbLevel.Error, "microphone");
-            RecordFailed(this, argts);
+            RecordEventArgs recordEventArgs = new RecordEventArgs();
+            recordEventArgs.Status = CurrentRecordingStatus.Failed;
+            recordEventArgs.Message = "Microphone overheated";
+            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(recordEventArgs.Message, Sentry.BreadcrumbLevel.Error, "microphone");
+            RecordFailed(this, recordEventArgs);
         }
 
         void MediaCapture_RecordLimitationExceeded(MediaCapture sender)
         {
-            RecordEventArgs argts = new RecordEventArgs();
-            argts.Status = CurrentRecordingStatus.Failed;
-            argts.Message = "Record Limitation exceeded";
-            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(argts.Message, Sentry.BreadcrumbLevel.Error, "microphone");
-            RecordFailed(this, argts);
+            RecordEventArgs recordEventArgs = new RecordEventArgs();
+            recordEventArgs.Status = CurrentRecordingStatus.Failed;
+            recordEventArgs.Message = "Record Limitation exceeded";
+            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(recordEventArgs.Message, Sentry.BreadcrumbLevel.Error, "microphone");
+            RecordFailed(this, recordEventArgs);
         }
 
         void MediaCapture_Failed(MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs)
         {
-            RecordEventArgs argts = new RecordEventArgs();
-            argts.Status = CurrentRecordingStatus.Failed;
+            RecordEventArgs recordEventArgs = new RecordEventArgs();
+            recordEventArgs.Status = CurrentRecordingStatus.Failed;
             // Adds the recording status at the time of failure to the device's message.
-            argts.Exception = new Exception(errorEventArgs.Message + " " + currentRecordingStatus.ToString());
-            argts.Message = argts.Exception.Message;
-            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(argts.Message, Sentry.BreadcrumbLevel.Error, "microphone");
-            RecordFailed(this, argts);
+            recordEventArgs.Exception = new Exception(errorEventArgs.Message + " " + currentRecordingStatus.ToString());
+            recordEventArgs.Message = recordEventArgs.Exception.Message;
+            ServiceLocator.Instance.GetService<ILoggingService>().LogMessage(recordEventArgs.Message, Sentry.BreadcrumbLevel.Error, "microphone");
+            RecordFailed(this, recordEventArgs);
         }
 
 

@@ -27,9 +27,9 @@ namespace CommonHelpers.LoggingService
         /// Instance field starting false, so the check in the constructor is always true and every
         /// new LoggingService calls SentrySdk.Init again.
         /// </summary>
-        bool isInitailized = false;
+        bool isInitialized = false;
 
-        void InitializeAsync()
+        void Initialize()
         {
             SentrySdk.Init(ConfigureSentry);
             // User identity comes from environment variables; either may be null, which leaves
@@ -202,7 +202,7 @@ namespace CommonHelpers.LoggingService
         {
             // Type name, message and inner message are joined with spaces so a known error text in
             // any of them marks the error as user caused.
-            string errorDescription = e.GetType()?.Name + " " + e.Message + " " + e.InnerException?.Message;
+            string errorDescription = e.GetType().Name + " " + e.Message + " " + e.InnerException?.Message;
             // Both checks must pass: the error must not match a known user error and no user error
             // may have been seen before.
             if (!ErrorCodeStrings.IsUserInducedError(errorDescription) && !isUserErrorTrigger)
@@ -240,10 +240,10 @@ namespace CommonHelpers.LoggingService
 
         public LoggingService()
         {
-            if (!isInitailized)
+            if (!isInitialized)
             {
-                InitializeAsync();
-                isInitailized = true;
+                Initialize();
+                isInitialized = true;
             }
         }
 

@@ -9,7 +9,7 @@ namespace CommonHelpers.SystemInfoService
         /// Implementation should route calls to specific system recommender modules and return
         /// the compiled properities like gpu, cpu, motherboard etc.
         /// </summary>
-        void RefreshAsync();
+        void Refresh();
 
         /// <summary>
         /// This method returns the data compiled after the Refresh function
@@ -19,7 +19,7 @@ namespace CommonHelpers.SystemInfoService
 
         /// <summary>
         /// This method returns a json formatted string containing hardware info
-        /// Should only be called after the RefreshAsync function is completed.
+        /// Should only be called after the Refresh function is completed.
         /// </summary>
         /// <returns>A json formatted string containing hardware detils in the structure of
         /// System_CheckPcType schema. Check schema file for more details.</returns>

@@ -267,7 +267,7 @@ namespace CommonHelpers.SystemInfoService
         }
 
         /// <summary>
-        /// The lists are created before _initialized is set and before RefreshAsync runs, because
+        /// The lists are created before _initialized is set and before Refresh runs, because
         /// the Get methods clear and fill these lists.
         /// </summary>
         public SystemInfoService()
@@ -284,13 +284,13 @@ namespace CommonHelpers.SystemInfoService
             completeSystemInformation.inputs.soundDeviceList = new List<SoundDeviceInfoModel>();
             _initialized = true;
 
-            RefreshAsync();
+            Refresh();
         }
         /// <summary>
-        /// Runs synchronously despite its name. The five WMI queries run one after another on the
+        /// Runs synchronously. The five WMI queries run one after another on the
         /// calling thread.
         /// </summary>
-        public void RefreshAsync()
+        public void Refresh()
         {
             if (_initialized)
             {
@@ -307,7 +307,7 @@ namespace CommonHelpers.SystemInfoService
         /// </summary>
         public SystemInformationData GetSystemInformationDataAfterRefresh()
         {
-            RefreshAsync();
+            Refresh();
             return completeSystemInformation.inputs;
         }
 
