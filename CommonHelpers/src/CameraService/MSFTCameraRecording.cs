@@ -115,10 +115,7 @@ namespace CommonHelpers.CameraService
                 // Failures are logged and swallowed, so the caller cannot tell whether the preview
                 // started. In that case isPreviewing stays false.
                 ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e);
-                return;
             }
-
-            return;
         }
 
         public void ResetCameraAccessibiltyPermission()
@@ -178,7 +175,6 @@ namespace CommonHelpers.CameraService
             catch (Exception e)
             {
                 ServiceLocator.ServiceLocator.Instance.GetService<ILoggingService>().CaptureException(e);
-                return;
             }
         }
         
